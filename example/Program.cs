@@ -114,8 +114,9 @@ public static class Program
         {
             string[] p = s.Split(':');
             World.Go(p[0], Enum.Parse<MapZone>(p[1]));
+            AudioMixerSnapshot snapshot = World.Snapshot(am);
             Console.WriteLine(p[0] + ": cue=" + (am.CurrentMusicCue ? am.CurrentMusicCue.name : "<none>") +
-                " snapshot=" + (World.Snapshot(am) ? World.Snapshot(am).name : "<none>"));
+                " snapshot=" + (snapshot ? snapshot.name : "<none>"));
         }
         UnityEngine.Object.Destroy(plugin);
         Console.Write(File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "RestoreAct3Music.log")));

@@ -78,7 +78,7 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
         public bool Locate(object key, Type type, out IList<IResourceLocation> locations)
         {
             List<IResourceLocation> all;
-            locations = map.TryGetValue(key, out all) ? all.Where(l => type == null || type.IsAssignableFrom(l.ResourceType)).ToList() : null;
+            locations = map.TryGetValue(key, out all) ? all.Where(l => type.IsAssignableFrom(l.ResourceType)).ToList() : null;
             return locations != null && locations.Count > 0;
         }
     }
