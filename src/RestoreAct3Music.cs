@@ -434,8 +434,7 @@ public sealed class RestoreAct3Music : BaseUnityPlugin
     /// </summary>
     private IEnumerator Run(UnityEngine.SceneManagement.Scene scene, int token)
     {
-        var wait = new UnityEngine.WaitForSecondsRealtime(2.5f);
-        yield return wait;
+        yield return new UnityEngine.WaitForSecondsRealtime(2.5f);
         if (!GameManager.instance || !GameManager.instance.AudioManager) yield break;
         AudioManager am = GameManager.instance.AudioManager;
         string zone = GameManager.instance.GetCurrentMapZoneEnum().ToString();
