@@ -205,7 +205,7 @@ public sealed class RestoreAct3Music : BaseUnityPlugin
         {
             Type api = loc.GetType().GetInterfaces().First(x => x.Name == "IResourceLocator");
             MethodInfo locate = api.GetMethod("Locate");
-            foreach (string key in ((IEnumerable)api.GetProperty("Keys").GetValue(loc)).Cast<object>().OfType<string>().ToArray())
+            foreach (string key in ((IEnumerable)api.GetProperty("Keys").GetValue(loc)).OfType<string>().ToArray())
             {
                 // Yields one frame after every 600 keys (600, 1200, …) to spread the catalog walk
                 // over several frames.
