@@ -16,7 +16,7 @@ using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 
-[BepInPlugin("local.silksong.restoreact3music", "Restore Act 3 Music", "0.3.0")]
+[BepInPlugin(Id, "Restore Act 3 Music", "0.3.0")]
 public sealed class RestoreAct3Music : BaseUnityPlugin
 {
     /// <summary>
