@@ -20,7 +20,8 @@ using HarmonyLib;
 public sealed class RestoreAct3Music : BaseUnityPlugin
 {
     /// <summary>
-    /// Used as the Harmony instance id, so UnpatchSelf removes only this plugin's patches.
+    /// The plug-in's id, also used as the Harmony instance id, so UnpatchSelf removes only this
+    /// plugin's patches.
     /// </summary>
     private const string Id = "local.silksong.restoreact3music";
     /// <summary>
