@@ -256,14 +256,14 @@ public sealed class RestoreAct3Music : BaseUnityPlugin
     /// </summary>
     private object Request(string key)
     {
-        object old;
-        if (handles.TryGetValue(key, out old)) return old;
+        object handle;
+        if (handles.TryGetValue(key, out handle)) return handle;
         MethodInfo m = Addr.GetMethods()
             .First(x => x.Name == "LoadAssetAsync" && x.IsGenericMethodDefinition &&
                 x.GetParameters().Length == 1 && x.GetParameters()[0].ParameterType.Name == "IResourceLocation");
-        old = m.MakeGenericMethod(typeof(MusicCue)).Invoke(null, new[] { locations[key] });
-        handles[key] = old;
-        return old;
+        handle = m.MakeGenericMethod(typeof(MusicCue)).Invoke(null, new[] { locations[key] });
+        handles[key] = handle;
+        return handle;
     }
 
     /// <summary>
