@@ -33,7 +33,7 @@ public sealed class RestoreAct3Music : BaseUnityPlugin
     /// the global player data.
     /// </summary>
     private static FieldInfo dataOverride;
-    private Harmony patch;
+    private Harmony harmony;
     /// <summary>
     /// Incremented on each scene change; Inspect keeps stepping a Run only while its token still
     /// equals this value.
@@ -313,8 +313,8 @@ public sealed class RestoreAct3Music : BaseUnityPlugin
             System.IO.File.WriteAllText(log, "Restore Act 3 Music 0.3.0\n");
             dataOverride = AccessTools.Field(typeof(PlayerDataTest), "playerDataOverride");
             if (dataOverride == null) throw new MissingFieldException("playerDataOverride");
-            patch = new Harmony(Id);
-            patch.Patch(AccessTools.Method(typeof(MusicCue), "ResolveAlternatives"), null,
+            harmony = new Harmony(Id);
+            harmony.Patch(AccessTools.Method(typeof(MusicCue), "ResolveAlternatives"), null,
                 new HarmonyMethod(typeof(RestoreAct3Music), "Resolved"),
                 new HarmonyMethod(typeof(RestoreAct3Music), "Rewrite"), null);
             UnityEngine.SceneManagement.SceneManager.activeSceneChanged += Changed;
@@ -327,7 +327,7 @@ public sealed class RestoreAct3Music : BaseUnityPlugin
     private void OnDestroy()
     {
         UnityEngine.SceneManagement.SceneManager.activeSceneChanged -= Changed;
-        if (patch != null) patch.UnpatchSelf();
+        if (harmony != null) harmony.UnpatchSelf();
     }
 
     /// <summary>
