@@ -37,7 +37,8 @@ public class PluginTests
 
     private static string Playing(AudioManager am)
     {
-        return (am.CurrentMusicCue ? am.CurrentMusicCue.name : "-") + "/" + (World.Snapshot(am) ? World.Snapshot(am).name : "-");
+        AudioMixerSnapshot snapshot = World.Snapshot(am);
+        return (am.CurrentMusicCue ? am.CurrentMusicCue.name : "-") + "/" + (snapshot ? snapshot.name : "-");
     }
 
     private static PlayerDataTest Condition(params (string field, bool value)[][] groups)
